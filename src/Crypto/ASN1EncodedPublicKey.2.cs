@@ -1,0 +1,182 @@
+using System;
+using System.Security.Cryptography;
+
+namespace CDDataService.Crypto
+{
+    /// <summary>
+    /// Holds an RSA public key and converts it to and from a base64 DER SEQUENCE of two INTEGERs,
+    /// modulus then exponent.
+    /// </summary>
+    public class ASN1EncodedPublicKey
+    {
+        private RSAParameters parameters;
+
+        /// <summary>
+        /// Returns the stored parameters; the conversion takes no copy of the modulus and exponent
+        /// arrays.
+        /// </summary>
+        public static explicit operator RSAParameters(ASN1EncodedPublicKey key)
+        {
+            return key.parameters;
+        }
+
+		/// <summary>
+		/// ASN1 decoding RSA public key from .cert file
+		/// </summary>
+		private static int _ASN1DecodeLength( byte[] data, ref int idx )
+		{
+			// Reads a DER length at idx and advances idx past it; only the short form and one- or
+			// two-byte long forms are accepted.
+			int length = 0;
+
+			// If the high bit is not set, there's only one byte to this length.
+			// Otherwise, the one byte tells us how many bytes encode the length.
+			if ( ( data[ idx ] & 0x80 ) == 0 )
+			{
+				length = data[ idx ];
+				idx++;
+			}
+			else
+			{
+				// The low seven bits give how many length bytes follow, so 0x82 0x01 0x0F means a
+				// length of 271.
+				switch ( data[ idx ] & 0x7F )
+				{
+					case 1:
+						length = data[ idx + 1 ];
+						idx += 2;
+						break;
+					case 2:
+						length = ( ( data[ idx + 1 ] << 8 ) | data[ idx + 2 ] );
+						idx += 3;
+						break;
+					default:
+						// Lengths needing three or more bytes, and the indefinite form 0x80, are
+						// rejected.
+						throw new Exception( "Invalid public key data." );
+				}
+			}
+			return length;
+		}
+
+		/// <summary>
+		/// Writes a length backwards, ending just before idx, because the encoder fills its buffer
+		/// from the end toward the front.
+		/// </summary>
+		private static void _ASN1EncodeLength( int length, byte[] data, ref int idx )
+		{
+			if ( length < 128 )
+			{
+				data[ --idx ] = ( byte )length;
+			}
+			else if ( length <= 0xFF )
+			{
+				// The 0x81 prefix goes in after the length byte, since writing moves toward lower
+				// indexes.
+				data[ --idx ] = ( byte )length;
+				data[ --idx ] = 0x81;
+			}
+			else if ( length <= 0xFFFF )
+			{
+				data[ --idx ] = ( (byte) ( length & 0xFF ) );
+				data[ --idx ] = ( ( byte ) ( ( length >> 8 ) & 0xFF ) );
+				data[ --idx ] = 0x82;
+			}
+			else
+			{
+				// Content longer than 65535 bytes cannot be encoded by this method.
+				throw new Exception( "Invalid public key data." );
+			}
+			return;
+		}
+
+        /// <summary>
+        /// Decodes at once through the setter, so a malformed key throws from the constructor.
+        /// </summary>
+        public ASN1EncodedPublicKey(string base64EncodedASN1Key)
+        {
+            this.ASN1EncodedData = base64EncodedASN1Key;
+        }
+
+        public ASN1EncodedPublicKey(RSAParameters parameters)
+        {
+            this.parameters = parameters;
+        }
+
+        public string ASN1EncodedData
+        {
+            get
+            {
+                // Sized for the worst case of a four-byte header on each INTEGER and on the
+                // SEQUENCE; a 256-byte modulus with a 3-byte exponent gives 271 bytes, and the
+                // unused front is dropped at the end.
+                byte[] tabBuffer = new byte[8 +
+                                            parameters.Modulus.Length +
+                                            4 +
+                                            parameters.Exponent.Length];
+                // k moves from the end toward the front, so the exponent is written first and the
+                // SEQUENCE tag last.
+                int k = tabBuffer.Length;
+                k = k - parameters.Exponent.Length;
+                System.Buffer.BlockCopy(parameters.Exponent, 0, tabBuffer, k, parameters.Exponent.Length);
+                _ASN1EncodeLength(parameters.Exponent.Length, tabBuffer, ref k);
+                tabBuffer[--k] = 0x02;
+                k = k - parameters.Modulus.Length;
+                System.Buffer.BlockCopy(parameters.Modulus, 0, tabBuffer, k, parameters.Modulus.Length);
+                _ASN1EncodeLength(parameters.Modulus.Length, tabBuffer, ref k);
+                tabBuffer[--k] = 0x02;
+                // The SEQUENCE length covers everything already written after position k.
+                _ASN1EncodeLength(tabBuffer.Length - k, tabBuffer, ref k);
+                tabBuffer[--k] = 0x30;
+                // Only the bytes from k to the end are encoded, skipping the unused leading space.
+                return Convert.ToBase64String(tabBuffer, k, tabBuffer.Length - k);
+            }
+            set
+            {
+                // Starts from empty parameters so nothing from a previous key survives a partial
+                // decode.
+                parameters = new RSAParameters();
+
+                byte[] tabBuffer = Convert.FromBase64String(value);
+
+                // Decode DER into parameters
+                int j = 0;
+                if (tabBuffer[j++] != 0x30)
+                {
+                    throw new Exception("Invalid public key data.");
+                }
+                // The outer length must match the rest of the buffer exactly, so trailing or
+                // missing bytes are rejected.
+                if (_ASN1DecodeLength(tabBuffer, ref j) != tabBuffer.Length - j)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                if (tabBuffer[j++] != 0x02)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                int k = _ASN1DecodeLength(tabBuffer, ref j);
+                if (k <= 0)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                // The modulus is copied as stored, including any leading zero byte that DER adds
+                // to keep it positive.
+                parameters.Modulus = new byte[k];
+                System.Buffer.BlockCopy(tabBuffer, j, parameters.Modulus, 0, k);
+                j = j + k;
+                if (tabBuffer[j++] != 0x02)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                int m = _ASN1DecodeLength(tabBuffer, ref j);
+                if (m <= 0)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                parameters.Exponent = new byte[m];
+                System.Buffer.BlockCopy(tabBuffer, j, parameters.Exponent, 0, m);
+            }
+        }
+    }
+}
