@@ -91,6 +91,25 @@ namespace CDDataService.Crypto
 		}
 
         /// <summary>
+        /// Writes a whole INTEGER (tag, length, value) ending before idx. A zero byte goes in front
+        /// when the top bit is set, so the value reads as positive: exponent 01 00 01 becomes 02 03
+        /// 01 00 01.
+        /// </summary>
+        private static void _ASN1EncodeUnsigned(byte[] unsigned, byte[] data, ref int idx)
+        {
+            idx -= unsigned.Length;
+            Buffer.BlockCopy(unsigned, 0, data, idx, unsigned.Length);
+            int length = unsigned.Length;
+            if (unsigned[0] > 127)
+            {
+                data[--idx] = 0x00;
+                ++length;
+            }
+            _ASN1EncodeLength(length, data, ref idx);
+            data[--idx] = 0x02;
+        }
+
+        /// <summary>
         /// Decodes at once through the setter, so a malformed key throws from the constructor.
         /// </summary>
         public ASN1EncodedPublicKey(string base64EncodedASN1Key)
@@ -108,23 +127,17 @@ namespace CDDataService.Crypto
             get
             {
                 // Sized for the worst case of a four-byte header on each INTEGER and on the
-                // SEQUENCE; a 256-byte modulus with a 3-byte exponent gives 271 bytes, and the
-                // unused front is dropped at the end.
+                // SEQUENCE, plus one sign byte on each INTEGER; a 256-byte modulus with a 3-byte
+                // exponent gives 273 bytes, and the unused front is dropped at the end.
                 byte[] tabBuffer = new byte[8 +
-                                            parameters.Modulus.Length +
+                                            parameters.Modulus.Length + 1 +
                                             4 +
-                                            parameters.Exponent.Length];
+                                            parameters.Exponent.Length + 1];
                 // k moves from the end toward the front, so the exponent is written first and the
                 // SEQUENCE tag last.
                 int k = tabBuffer.Length;
-                k = k - parameters.Exponent.Length;
-                System.Buffer.BlockCopy(parameters.Exponent, 0, tabBuffer, k, parameters.Exponent.Length);
-                _ASN1EncodeLength(parameters.Exponent.Length, tabBuffer, ref k);
-                tabBuffer[--k] = 0x02;
-                k = k - parameters.Modulus.Length;
-                System.Buffer.BlockCopy(parameters.Modulus, 0, tabBuffer, k, parameters.Modulus.Length);
-                _ASN1EncodeLength(parameters.Modulus.Length, tabBuffer, ref k);
-                tabBuffer[--k] = 0x02;
+                _ASN1EncodeUnsigned(parameters.Exponent, tabBuffer, ref k);
+                _ASN1EncodeUnsigned(parameters.Modulus, tabBuffer, ref k);
                 // The SEQUENCE length covers everything already written after position k.
                 _ASN1EncodeLength(tabBuffer.Length - k, tabBuffer, ref k);
                 tabBuffer[--k] = 0x30;

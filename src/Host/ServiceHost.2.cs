@@ -77,6 +77,10 @@ namespace CDDataService.Host
             return output;
         }
 
+        /// <summary>
+        /// Creates a firewall rule for the given program
+        /// </summary>
+        /// <param name="ruleName">name of the new firewall rule</param>
         public static void CreateFWRule(string ruleName)
         {
             _CheckCommandValue(ruleName, "ruleName");
@@ -99,9 +103,7 @@ namespace CDDataService.Host
             if (!bRuleFound)
             {
                 string path = Process.GetCurrentProcess().MainModule.FileName;
-                // The rule is named after the process, not after ruleName, so ruleName only
-                // controls which rule is looked up.
-                AdminSrv.ExecuteCommand("netsh advfirewall firewall add rule name=" + strExeName + " action=allow dir=in program=\"" + path + "\"");
+                AdminSrv.ExecuteCommand("netsh advfirewall firewall add rule name=" + ruleName + " action=allow dir=in program=\"" + path + "\"");
             }
         }
 
