@@ -39,30 +39,32 @@ namespace System.Data.Services
             {
                 DataServiceException dse = e as DataServiceException;
                 response.StatusCode = (HttpStatusCode)(dse != null ? dse.StatusCode : 500);
-                result = new Dictionary<string, object> { { "error", new Dictionary<string, object> { { "message", e.Message } } } };
+                result = new Dictionary<string, object> { { "message", e.Message } };
             }
             response.ContentType = "application/json;charset=utf-8";
             if (response.StatusCode == HttpStatusCode.NoContent)
             {
                 return new MemoryStream();
             }
-            string text = json.Serialize(new Dictionary<string, object> { { "d", result } });
+            string text = json.Serialize(new Dictionary<string, object> { { (int)response.StatusCode < 400 ? "d" : "error", result } });
             return new MemoryStream(Encoding.UTF8.GetBytes(text));
         }
 
         private object Process(string method, UriTemplateMatch match, Stream body, OutgoingWebResponseContext response)
         {
-            if (match.RelativePathSegments.Count == 0)
+            string[] segments = match.RequestUri.AbsolutePath.Substring(match.BaseUri.AbsolutePath.Length)
+                .Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (segments.Length == 0)
             {
                 return new Dictionary<string, object> { { "EntitySets", typeof(T).GetProperties()
                     .Where(p => typeof(IQueryable).IsAssignableFrom(p.PropertyType)).Select(p => p.Name).ToArray() } };
             }
-            Match segment = segmentPattern.Match(match.RelativePathSegments[0]);
-            PropertyInfo set = segment.Success && match.RelativePathSegments.Count == 1 ?
+            Match segment = segmentPattern.Match(Uri.UnescapeDataString(segments[0]));
+            PropertyInfo set = segment.Success && segments.Length == 1 ?
                 typeof(T).GetProperty(segment.Groups[1].Value) : null;
             if (set == null || !typeof(IQueryable).IsAssignableFrom(set.PropertyType))
             {
-                throw new DataServiceException(404, "Resource not found for the segment '" + match.RelativePathSegments[0] + "'.");
+                throw new DataServiceException(404, "Resource not found for the segment '" + segments[0] + "'.");
             }
 
             object context = Activator.CreateInstance(typeof(T));
@@ -75,7 +77,7 @@ namespace System.Data.Services
                 query = Where(query, item => Compare(item, key.KeyName, "eq", segment.Groups[2].Value));
                 if (Enumerate(query).Count == 0)
                 {
-                    throw new DataServiceException(404, "Resource not found for the segment '" + match.RelativePathSegments[0] + "'.");
+                    throw new DataServiceException(404, "Resource not found for the segment '" + segments[0] + "'.");
                 }
             }
             string filter = match.QueryParameters["$filter"];
