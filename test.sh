@@ -1,0 +1,26 @@
+#!/bin/sh
+# Builds everything and runs the tests under Mono.
+set -e
+cd "$(dirname "$0")"
+if ! command -v mono >/dev/null; then
+    echo "Mono is missing: apt-get update && apt-get install -y mono-complete" >&2
+    exit 1
+fi
+./install-certificate.sh 8443
+dotnet build src/CDDataService.csproj
+export PATH="$PWD/stubs:$PATH" NETSH_STATE="$(mktemp)"
+cd src/bin/Debug/net48
+(sleep 120 | mono CDDataService.exe > serve.log 2>&1) &
+server=$!
+sleep 8
+C="curl -s -k -u cduser:cdpassword https://localhost:8443/CDDataService"
+passed=0; failed=0
+check() { if echo "$2" | grep -q "$3"; then passed=$((passed+1)); else failed=$((failed+1)); echo "FAIL $1: $2"; fi; }
+check "filter with or" "$($C/Items?\$filter=Price%20gt%205%20or%20Name%20eq%20%27Pen%27)" '"Pen".*"Book".*"Lamp"'
+check "create" "$($C/Items -X POST -d '{"Id":9,"Name":"Cup","Price":3}' -w %{http_code})" '201$'
+check "update" "$($C/Items\(9\) -X PUT -d '{"Price":4}' -w %{http_code})" '204$'
+check "read" "$($C/Items\(9\))" '"Price":4'
+check "unknown set" "$($C/Nope -w %{http_code})" '404$'
+pkill -f CDDataService.exe || true
+echo "$passed passed, $failed failed"
+[ $failed -eq 0 ]
