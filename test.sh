@@ -20,6 +20,7 @@ check "filter with or" "$($C/Items?\$filter=Price%20gt%205%20or%20Name%20eq%20%2
 check "create" "$($C/Items -X POST -d '{"Id":9,"Name":"Cup","Price":3}' -w %{http_code})" '201$'
 check "update" "$($C/Items\(9\) -X PUT -d '{"Price":4}' -w %{http_code})" '204$'
 check "read" "$($C/Items\(9\))" '"Price":4'
+check "jsonp" "$($C/Items\(2\)?\$callback=cb)" '^cb({"d":{"Id":2,.*})$'
 check "unknown set" "$($C/Nope -w %{http_code})" '404$'
 pkill -f CDDataService.exe || true
 echo "$passed passed, $failed failed"

@@ -53,14 +53,18 @@ namespace CDDataService
                 return;
             }
 
-            // A raw reply body reads as one Binary element holding the bytes in base64.
-            XmlDictionaryReader reader = reply.GetReaderAtBodyContents();
-            reader.ReadStartElement("Binary");
-            string json = Encoding.UTF8.GetString(reader.ReadContentAsBase64());
-            byte[] body = Encoding.UTF8.GetBytes(callback + "(" + json + ")");
-            Message jsonp = Message.CreateMessage(MessageVersion.None, "", XmlReader.Create(
-                new StringReader("<Binary>" + Convert.ToBase64String(body) + "</Binary>")));
+            // The reply's bytes as the web encoder writes them; under Mono a raw body can't be read
+            // as XML.
+            MemoryStream json = new MemoryStream();
+            new WebMessageEncodingBindingElement().CreateMessageEncoderFactory().Encoder.WriteMessage(reply, json);
+            string body = callback + "(" + Encoding.UTF8.GetString(json.ToArray()) + ")";
+            // A raw body is one Binary element holding the bytes in base64.
+            Message jsonp = Message.CreateMessage(MessageVersion.None, "", XmlReader.Create(new StringReader(
+                "<Binary>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(body)) + "</Binary>")));
             jsonp.Properties.CopyProperties(reply.Properties);
+            // Mono's web encoder writes raw only the messages it made itself, but writes the text of
+            // this property as the whole body.
+            jsonp.Properties["618BC2B0-38AA-21A3-DB4A-404FC87B9B11"] = body;
             ((HttpResponseMessageProperty)jsonp.Properties[HttpResponseMessageProperty.Name])
                 .Headers[HttpResponseHeader.ContentType] = "application/javascript";
             reply = jsonp;

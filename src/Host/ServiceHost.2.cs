@@ -301,6 +301,15 @@ namespace CDDataService.Host
 
             // Create the ServiceHost (https + rest api) for ODATA API enumeration
             this.serviceHost = new WebServiceHost(serviceType, baseAddress);
+            // Mono reads no IServiceBehavior attribute of the service class but its own, so the
+            // others, such as JSONPSupportBehavior, are added here when missing.
+            foreach (IServiceBehavior behavior in serviceType.GetCustomAttributes(typeof(IServiceBehavior), true))
+            {
+                if (!this.serviceHost.Description.Behaviors.Contains(behavior.GetType()))
+                {
+                    this.serviceHost.Description.Behaviors.Add(behavior);
+                }
+            }
 
             // Security.Transport=Https
             WebHttpBinding httpBinding = new WebHttpBinding(WebHttpSecurityMode.Transport);
