@@ -8,6 +8,7 @@ if ! command -v mono >/dev/null; then
 fi
 ./install-certificate.sh 8443
 dotnet build src/CDDataService.csproj
+dotnet build tests/CDDataService.Tests/CDDataService.Tests.csproj
 export PATH="$PWD/stubs:$PATH" NETSH_STATE="$(mktemp)"
 cd src/bin/Debug/net48
 (sleep 120 | mono CDDataService.exe > serve.log 2>&1) &
@@ -23,5 +24,13 @@ check "read" "$($C/Items\(9\))" '"Price":4'
 check "jsonp" "$($C/Items\(2\)?\$callback=cb)" '^cb({"d":{"Id":2,.*})$'
 check "unknown set" "$($C/Nope -w %{http_code})" '404$'
 pkill -f CDDataService.exe || true
+sleep 2
+# The xunit tests, one a job: hosting, machine preparation, certificate, data, crypto, behaviors.
+cd ../../../../tests/CDDataService.Tests/bin/Debug/net48
+mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe CDDataService.Tests.dll -parallel none > xunit.log 2>&1 || true
+grep -v '^Ok.$' xunit.log
+summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' xunit.log || echo "Total: 0, Errors: 1, Failed: 0")
+total=$(echo "$summary" | cut -d' ' -f2 | tr -d ,); errors=$(echo "$summary" | cut -d' ' -f4 | tr -d ,); xfailed=$(echo "$summary" | cut -d' ' -f6)
+passed=$((passed+total-errors-xfailed)); failed=$((failed+errors+xfailed))
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]
