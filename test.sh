@@ -11,19 +11,21 @@ dotnet build src/CDDataService.csproj
 dotnet build tests/CDDataService.Tests/CDDataService.Tests.csproj
 export PATH="$PWD/stubs:$PATH" NETSH_STATE="$(mktemp)"
 cd src/bin/Debug/net48
-(sleep 120 | mono CDDataService.exe > serve.log 2>&1) &
+sleep 120 | mono CDDataService.exe > serve.log 2>&1 &
 server=$!
 sleep 8
 C="curl -s -k -u cduser:cdpassword https://localhost:8443/CDDataService"
+J="Content-Type: application/json"
 passed=0; failed=0
 check() { if echo "$2" | grep -q "$3"; then passed=$((passed+1)); else failed=$((failed+1)); echo "FAIL $1: $2"; fi; }
 check "filter with or" "$($C/Items?\$filter=Price%20gt%205%20or%20Name%20eq%20%27Pen%27)" '"Pen".*"Book".*"Lamp"'
-check "create" "$($C/Items -X POST -d '{"Id":9,"Name":"Cup","Price":3}' -w %{http_code})" '201$'
-check "update" "$($C/Items\(9\) -X PUT -d '{"Price":4}' -w %{http_code})" '204$'
+check "create" "$($C/Items -X POST -H "$J" -d '{"Id":9,"Name":"Cup","Price":3}' -w %{http_code})" '201$'
+check "update" "$($C/Items\(9\) -X PUT -H "$J" -d '{"Price":4}' -w %{http_code})" '204$'
 check "read" "$($C/Items\(9\))" '"Price":4'
+check "broken body" "$($C/Items -X POST -H "$J" -d '{"Id":')" '^{"error"'
 check "jsonp" "$($C/Items\(2\)?\$callback=cb)" '^cb({"d":{"Id":2,.*})$'
 check "unknown set" "$($C/Nope -w %{http_code})" '404$'
-pkill -f CDDataService.exe || true
+kill $server || true
 sleep 2
 # The xunit tests, one a job: hosting, machine preparation, certificate, data, crypto, behaviors.
 cd ../../../../tests/CDDataService.Tests/bin/Debug/net48

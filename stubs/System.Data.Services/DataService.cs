@@ -3,15 +3,19 @@
  * Mono does not implement. It answers the OData requests the program needs over the entity sets
  * of the context class T: GET of a set, of one entity by key and with $filter (Prop eq|ne|gt|ge|
  * lt|le literal, joined by and/or), applied as a LINQ Where on the set's IQueryable; POST to
- * create and PUT or MERGE to update through the context's IUpdatable. Bodies are JSON.
+ * create and PUT to update through the context's IUpdatable. Bodies are JSON.
  */
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
 using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -20,6 +24,7 @@ using System.Data.Services.Common;
 
 namespace System.Data.Services
 {
+    [RawRequestBody]
     public class DataService<T> : IRequestHandler
     {
         private static readonly Regex segmentPattern = new Regex(@"^(\w+)(?:\((.+)\))?$");
@@ -103,7 +108,6 @@ namespace System.Data.Services
                     response.StatusCode = HttpStatusCode.Created;
                     return updatable.ResolveResource(created);
                 case "PUT":
-                case "MERGE":
                     if (!keyed || updatable == null)
                     {
                         throw new DataServiceException(405, method + " is allowed on a single entity only.");
@@ -214,6 +218,45 @@ namespace System.Data.Services
                 updatable.SetValue(resource, pair.Key,
                     Convert.ChangeType(pair.Value, property.PropertyType, CultureInfo.InvariantCulture));
             }
+        }
+    }
+}
+
+namespace System.Data.Services
+{
+    /// <summary>
+    /// Makes every request body, JSON included, reach ProcessRequestForMessage as raw bytes.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    internal sealed class RawRequestBodyAttribute : Attribute, IServiceBehavior
+    {
+        private sealed class RawContentTypeMapper : WebContentTypeMapper
+        {
+            public override WebContentFormat GetMessageFormatForContentType(string contentType)
+            {
+                return WebContentFormat.Raw;
+            }
+        }
+
+        public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase,
+            Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+        {
+            foreach (ServiceEndpoint endpoint in endpoints)
+            {
+                WebHttpBinding binding = endpoint.Binding as WebHttpBinding;
+                if (binding != null)
+                {
+                    binding.ContentTypeMapper = new RawContentTypeMapper();
+                }
+            }
+        }
+
+        public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
+        }
+
+        public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
         }
     }
 }
