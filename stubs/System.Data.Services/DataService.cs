@@ -220,10 +220,7 @@ namespace System.Data.Services
             }
         }
     }
-}
 
-namespace System.Data.Services
-{
     /// <summary>
     /// Makes every request body, JSON included, reach ProcessRequestForMessage as raw bytes.
     /// </summary>
