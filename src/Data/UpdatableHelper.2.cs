@@ -119,9 +119,13 @@ namespace CDDataService.Data
                 }
             }
 
-            // The name is compared with the result's FullName, not its assembly-qualified name; a
-            // query with no non-null element leaves result null and this line throws
-            // NullReferenceException.
+            // A query with no non-null element finds no resource.
+            if (result == null)
+            {
+                throw new DataServiceException(404, "Resource not found");
+            }
+
+            // The name is compared with the result's FullName, not its assembly-qualified name.
             if (fullTypeName != null && !fullTypeName.Equals(result.GetType().FullName))
             {
                 // Throw an exception if the identifier is not proper

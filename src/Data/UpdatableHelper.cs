@@ -87,6 +87,11 @@ namespace CDDataService.Data
                 }
             }
 
+            if (res == null)
+            {
+                throw (new DataServiceException(404, "Resource not found"));
+            }
+
             // A null fullTypeName skips the check; otherwise the exact runtime type name must
             // match, so an object of a derived type is also rejected.
             if ((fullTypeName != null) && (!fullTypeName.Equals(res.GetType().FullName)))

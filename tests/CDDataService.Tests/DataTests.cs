@@ -33,6 +33,7 @@ namespace CDDataService.Tests
             context.SetValue(pending, "Id", 1);
             Assert.Throws<DataServiceException>(() => context.ResolveResource(pending));
             Assert.Throws<DataServiceException>(() => context.GetResource(new ItemsContext().Items.Where(i => i.Id == 1), "Other"));
+            Assert.Equal(404, Assert.Throws<DataServiceException>(() => context.GetResource(new ItemsContext().Items.Where(i => i.Id == 99), typeof(Item).FullName)).StatusCode);
 
             Assert.Equal(409, Assert.Throws<DataServiceException>(() => context.SaveChanges()).StatusCode);
             context.SaveChanges();
