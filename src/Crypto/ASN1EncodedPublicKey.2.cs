@@ -173,8 +173,12 @@ namespace CDDataService.Crypto
                 {
                     throw new Exception("Invalid public key data");
                 }
-                // The modulus is copied as stored, including any leading zero byte that DER adds
-                // to keep it positive.
+                // The leading zero byte that DER adds to keep the modulus positive is not copied.
+                if (tabBuffer[j] == 0x00)
+                {
+                    j++;
+                    k--;
+                }
                 parameters.Modulus = new byte[k];
                 System.Buffer.BlockCopy(tabBuffer, j, parameters.Modulus, 0, k);
                 j = j + k;

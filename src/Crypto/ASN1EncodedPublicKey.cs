@@ -135,6 +135,12 @@ namespace CDDataService.Crypto
                 {
                     throw new Exception("Invalid public key data");
                 }
+                // The leading zero byte that DER adds to keep the modulus positive is not copied.
+                if (binaryKey[index] == 0x00)
+                {
+                    index++;
+                    modulusLength--;
+                }
                 parameters.Modulus = new byte[modulusLength];
                 Buffer.BlockCopy(binaryKey, index, parameters.Modulus, 0, modulusLength);
                 index += modulusLength;

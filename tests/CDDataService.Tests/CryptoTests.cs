@@ -30,7 +30,7 @@ namespace CDDataService.Tests
             Assert.Equal(new byte[] { 0x02, 0x03, 0x01, 0x00, 0x01 }, der.Skip(der.Length - 5));
 
             ASN1EncodedPublicKey imported = new ASN1EncodedPublicKey(encoded);
-            Assert.Equal(key.Modulus, ((RSAParameters)imported).Modulus.Skip(1));
+            Assert.Equal(key.Modulus, ((RSAParameters)imported).Modulus);
             Assert.Equal(key.Exponent, ((RSAParameters)imported).Exponent);
             Assert.Equal(encoded, imported.ASN1EncodedData);
         }
