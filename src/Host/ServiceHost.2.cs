@@ -73,6 +73,7 @@ namespace CDDataService.Host
             proc.BeginOutputReadLine();
             // Waits with no timeout; a netsh that never exits blocks the caller.
             proc.WaitForExit();
+            proc.Close();
 
             return output;
         }
@@ -86,14 +87,13 @@ namespace CDDataService.Host
             _CheckCommandValue(ruleName, "ruleName");
 
             bool bRuleFound = false;
-            string strExeName = Process.GetCurrentProcess().ProcessName;
 
             // See if we've already created a rule
             List<string> output = _ExecuteCommand("netsh", "advfirewall firewall show rule name=" + ruleName);
             foreach (string o in output)
             {
-                // A rule counts as present if any output line contains the current process name.
-                if (o.IndexOf(strExeName) >= 0)
+                // A rule counts as present if any output line contains its name.
+                if (o.IndexOf(ruleName) >= 0)
                 {
                     bRuleFound = true;
                     break;
@@ -134,9 +134,9 @@ namespace CDDataService.Host
                     if (serviceNameIndex >= 0)
                     {
                         // Grab the reserved port value form the output
-                        int plusPortIndex = o.IndexOf("+:");
-                        // The port is the text between "+:" and "/serviceName/"; a line in another
-                        // format makes Substring or int.Parse throw.
+                        // The port is the text between the host's ":" ("+:", "*:" or a name) and
+                        // "/serviceName/".
+                        int plusPortIndex = o.LastIndexOf(':', serviceNameIndex) - 1;
                         int httpsPort = int.Parse(o.Substring(plusPortIndex + 2, serviceNameIndex - plusPortIndex - 2));
                         string url = o.Substring(o.IndexOf("http"));
                         bool bIsHttps = url.StartsWith("https");
@@ -167,7 +167,7 @@ namespace CDDataService.Host
             {
                 // 2a. Create the reservation url acl for SSL
                 AdminSrv.ExecuteCommand("netsh http add urlacl url=https://+:" + portHttps.ToString()
-                    + "/" + serviceName + " user=" + "\\" + userEveryone);
+                    + "/" + serviceName + " user=" + "\"\\" + userEveryone + "\"");
             }
 
             bool bSslCertFound = false;

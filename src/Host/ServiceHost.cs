@@ -56,6 +56,7 @@ namespace CDDataService.Host
             }
             process.BeginOutputReadLine();
             process.WaitForExit();
+            process.Close();
             return output;
         }
 
@@ -67,12 +68,11 @@ namespace CDDataService.Host
         public static void CreateFWRule(string ruleName)
         {
             bool found = false;
-            string procName = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
-            // The rule counts as present if any line of netsh's listing for ruleName contains the
-            // current process name.
+            // The rule counts as present if any line of netsh's listing for ruleName contains
+            // ruleName.
             foreach (string lin in _ExecuteCommand("netsh", "advfirewall firewall show rule name=" + ruleName))
             {
-                if (lin.IndexOf(procName) >= 0)
+                if (lin.IndexOf(ruleName) >= 0)
                 {
                     found = true;
                     break;
@@ -81,9 +81,9 @@ namespace CDDataService.Host
             if (!found)
             {
                 // The new rule allows inbound traffic to the full path of the running executable
-                // and is named after the process.
+                // and is named ruleName.
                 string fullName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                string arguments = "netsh advfirewall firewall add rule name=" + procName + 
+                string arguments = "netsh advfirewall firewall add rule name=" + ruleName + 
                         " action=allow dir=in program=\"" + fullName + "\"";
                 AdminSrv.ExecuteCommand(arguments);
             }
@@ -105,12 +105,12 @@ namespace CDDataService.Host
             foreach (string lin in _ExecuteCommand("netsh", "http show urlacl"))
             {
                 // Each urlacl line that contains /serviceName/ is parsed for its port: for a line
-                // ending in '+:8443/svc/' with serviceName svc, ix2 points at '+:' and the text
-                // between the two gives 8443.
+                // ending in '+:8443/svc/' with serviceName svc, ix2 points at the '+' before the
+                // last ':' ahead of /svc/, whatever the host, and the text between the two gives 8443.
                 int ix = lin.IndexOf("/" + serviceName + "/");
                 if (ix >= 0)
                 {
-                    int ix2 = lin.IndexOf("+:");
+                    int ix2 = lin.LastIndexOf(':', ix) - 1;
                     int actPort = int.Parse(lin.Substring(ix2 + 2, ix - ix2 - 2));
                     string url = lin.Substring(lin.IndexOf("http"));
                     bool isHttps = url.StartsWith("https");
@@ -136,7 +136,7 @@ namespace CDDataService.Host
             if (!foundPort && portHttps != 0)
             {
                 AdminSrv.ExecuteCommand("netsh http add urlacl url=https://+:" + portHttps.ToString() + "/" +
-                    serviceName + " user=\\" + user);
+                    serviceName + " user=\"\\" + user + "\"");
             }
 
             bool foundCert = false;

@@ -40,8 +40,6 @@ namespace CDDataService.Tests
             Host.ServiceHost.CreatePortReservation("CDDataService", 9443, certificate);
             Host.ServiceHost.CreatePortReservation("CDDataService", 8443, certificate);
             Host.ServiceHost.CreatePortReservation("CDDataService", 8443, certificate);
-            // Under Mono the rule's program is mono itself, so only a rule name that holds the
-            // process name, as the program's does, tells that the rule is there.
             string ruleName = "Rule." + Process.GetCurrentProcess().ProcessName;
             Host.ServiceHost.CreateFWRule(ruleName);
             Host.ServiceHost.CreateFWRule(ruleName);
