@@ -99,7 +99,8 @@ namespace CDDataService.Data
 
         /// <summary>
         /// Implements the IUpdatable interface method. Returns the first non-null item of the query
-        /// and throws a DataServiceException if there is none or its type does not match the requested type.
+        /// and throws a DataServiceException if there is none or its type does not match the
+        /// requested type.
         /// </summary>
         /// <param name="query">The query parses earilier in the query service.
         /// This queries the underlying data store for whatever the query contains.</param>

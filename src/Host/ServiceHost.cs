@@ -105,8 +105,8 @@ namespace CDDataService.Host
             foreach (string lin in _ExecuteCommand("netsh", "http show urlacl"))
             {
                 // Each urlacl line that contains /serviceName/ is parsed for its port: for a line
-                // ending in '+:8443/svc/' with serviceName svc, ix2 points at the '+' before the
-                // last ':' ahead of /svc/, whatever the host, and the text between the two gives 8443.
+                // ending in '+:8443/svc/' with serviceName svc, ix2 points one before the last ':'
+                // ahead of /svc/ (here the '+'), and the text between the two gives 8443.
                 int ix = lin.IndexOf("/" + serviceName + "/");
                 if (ix >= 0)
                 {

@@ -40,7 +40,7 @@ namespace CDDataService.Tests
             Host.ServiceHost.CreatePortReservation("CDDataService", 9443, certificate);
             Host.ServiceHost.CreatePortReservation("CDDataService", 8443, certificate);
             Host.ServiceHost.CreatePortReservation("CDDataService", 8443, certificate);
-            string ruleName = "Rule." + Process.GetCurrentProcess().ProcessName;
+            string ruleName = "CDDataService.Test";
             Host.ServiceHost.CreateFWRule(ruleName);
             Host.ServiceHost.CreateFWRule(ruleName);
 
