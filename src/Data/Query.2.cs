@@ -12,8 +12,7 @@ namespace CDDataService.Data
     /// The provider is an instance of a class derived from BinaryExpressionFinderQueryProvider.
     /// </summary>
     /// <typeparam name="TData">The element type of the query.</typeparam>
-    public class Query<TData> : IOrderedQueryable<TData>, IQueryable<TData>, IEnumerable<TData>, IOrderedQueryable, IQueryable,
-            IEnumerable
+    public class Query<TData> : IQueryable<TData>, IOrderedQueryable<TData>
     {
         /// <summary>
         /// Constructor.
@@ -91,7 +90,7 @@ namespace CDDataService.Data
         {
             // Each enumeration runs the provider again; results are not cached between
             // enumerations.
-            return ((IEnumerable<TData>)Provider.Execute<IEnumerable<TData>>(this.Expression)).GetEnumerator();
+            return Provider.Execute<IEnumerable<TData>>(this.Expression).GetEnumerator();
         }
 
         /// <summary>
@@ -100,8 +99,7 @@ namespace CDDataService.Data
         /// <returns>Enumerator for the query.</returns>
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (
-                (IEnumerable)Provider.Execute<IEnumerable>(this.Expression)).GetEnumerator();
+            return Provider.Execute<IEnumerable>(this.Expression).GetEnumerator();
         }
     }
 }

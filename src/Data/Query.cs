@@ -68,12 +68,12 @@ namespace CDDataService.Data
 
         public IEnumerator<TData> GetEnumerator()
         {
-            return (IEnumerator<TData>)this.Provider.Execute<IEnumerable<TData>>(this.Expression).GetEnumerator();
+            return this.Provider.Execute<IEnumerable<TData>>(this.Expression).GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (this.Provider.Execute<System.Collections.IEnumerable>(this.Expression)).GetEnumerator();
+            return this.Provider.Execute<System.Collections.IEnumerable>(this.Expression).GetEnumerator();
         }
         #endregion
     }
