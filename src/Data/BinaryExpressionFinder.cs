@@ -51,12 +51,6 @@ namespace CDDataService.Data
                     // OrElse is returned without visiting, so comparisons under an OR are never
                     // collected and never narrow the data.
                     return be;
-                case ExpressionType.ExclusiveOr:
-                case ExpressionType.Invoke:
-                case ExpressionType.Lambda:
-                case ExpressionType.LeftShift:
-                    // These cases fall through to the default visit like any other node type.
-                    break;
             }
             return base.VisitBinary(be);
         }
