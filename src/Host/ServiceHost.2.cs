@@ -44,16 +44,16 @@ namespace CDDataService.Host
         {
             List<string> output = new List<string>();
 
-            ProcessStartInfo p = new ProcessStartInfo();
-            p.FileName = command;
-            p.Arguments = arguments;
-            p.RedirectStandardOutput = true;
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.FileName = command;
+            startInfo.Arguments = arguments;
+            startInfo.RedirectStandardOutput = true;
             // Output redirection requires UseShellExecute to be false.
-            p.UseShellExecute = false;
-            p.CreateNoWindow = true;
+            startInfo.UseShellExecute = false;
+            startInfo.CreateNoWindow = true;
 
             Process proc = new Process();
-            proc.StartInfo = p;
+            proc.StartInfo = startInfo;
             proc.OutputDataReceived += (sender, e) =>
             {
                 if (!string.IsNullOrEmpty(e.Data))
@@ -90,10 +90,10 @@ namespace CDDataService.Host
 
             // See if we've already created a rule
             List<string> output = _ExecuteCommand("netsh", "advfirewall firewall show rule name=" + ruleName);
-            foreach (string o in output)
+            foreach (string line in output)
             {
                 // A rule counts as present if any output line contains its name.
-                if (o.IndexOf(ruleName) >= 0)
+                if (line.IndexOf(ruleName) >= 0)
                 {
                     bRuleFound = true;
                     break;
@@ -128,21 +128,21 @@ namespace CDDataService.Host
             List<string> output = _ExecuteCommand("netsh", "http show urlacl");
             if (output != null)
             {
-                foreach (string o in output)
+                foreach (string line in output)
                 {
-                    int serviceNameIndex = o.IndexOf("/" + serviceName + "/");
+                    int serviceNameIndex = line.IndexOf("/" + serviceName + "/");
                     if (serviceNameIndex >= 0)
                     {
                         // Grab the reserved port value form the output
                         // The port is the text between the host's ":" ("+:", "*:" or a name) and
                         // "/serviceName/".
-                        int plusPortIndex = o.LastIndexOf(':', serviceNameIndex) - 1;
-                        int httpsPort = int.Parse(o.Substring(plusPortIndex + 2, serviceNameIndex - plusPortIndex - 2));
-                        string url = o.Substring(o.IndexOf("http"));
+                        int hostEndIndex = line.LastIndexOf(':', serviceNameIndex) - 1;
+                        int httpsPort = int.Parse(line.Substring(hostEndIndex + 2, serviceNameIndex - hostEndIndex - 2));
+                        string url = line.Substring(line.IndexOf("http"));
                         bool bIsHttps = url.StartsWith("https");
                         // A reservation is kept only when it is https on the requested port; any
                         // other reservation for this name is removed.
-                        if (portHttps == httpsPort && bIsHttps != false)
+                        if (portHttps == httpsPort && bIsHttps)
                         {
                             bUrlAclFound = true;
                         }
@@ -174,31 +174,31 @@ namespace CDDataService.Host
             {
                 // 2b. Check that the sslcert for Common Data hasn't been found. If not, add it.
                 output = _ExecuteCommand("netsh", "http show sslcert ipport=0.0.0.0:" + portHttps.ToString());
-                List<string>.Enumerator enSrv = output.GetEnumerator();
-                while (enSrv.MoveNext())
+                List<string>.Enumerator lines = output.GetEnumerator();
+                while (lines.MoveNext())
                 {
                     // Lines are skipped until the one naming the binding's IP and port.
-                    if (enSrv.Current.IndexOf("0.0.0.0:" + portHttps.ToString()) < 0)
+                    if (lines.Current.IndexOf("0.0.0.0:" + portHttps.ToString()) < 0)
                     {
                         continue;
                     }
                     // Found the port, check to see if the cert matches that
                     // of the actively installed CDDataService.Host cert.
-                    if (!enSrv.MoveNext())
+                    if (!lines.MoveNext())
                     {
                         break;
                     }
 
                     // 0.What follows is the line containing the thumbprint.
-                    string foundCertThumbprint = enSrv.Current;
-                    int semi = foundCertThumbprint.IndexOf(':');
-                    if (semi <= 0)
+                    string foundCertThumbprint = lines.Current;
+                    int colon = foundCertThumbprint.IndexOf(':');
+                    if (colon <= 0)
                     {
                         break;
                     }
 
                     // 1. Strip off the leading/trailing whitespace of the thumbprint from the netsh output.
-                    foundCertThumbprint = foundCertThumbprint.Substring(semi + 1);
+                    foundCertThumbprint = foundCertThumbprint.Substring(colon + 1);
                     foundCertThumbprint = foundCertThumbprint.Trim();
 
                     // 2. Compare the thumbprints true: they are equal

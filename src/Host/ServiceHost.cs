@@ -70,9 +70,9 @@ namespace CDDataService.Host
             bool found = false;
             // The rule counts as present if any line of netsh's listing for ruleName contains
             // ruleName.
-            foreach (string lin in _ExecuteCommand("netsh", "advfirewall firewall show rule name=" + ruleName))
+            foreach (string line in _ExecuteCommand("netsh", "advfirewall firewall show rule name=" + ruleName))
             {
-                if (lin.IndexOf(ruleName) >= 0)
+                if (line.IndexOf(ruleName) >= 0)
                 {
                     found = true;
                     break;
@@ -102,28 +102,28 @@ namespace CDDataService.Host
             string thumbPrint = certificate.Thumbprint;
 
             bool foundPort = false;
-            foreach (string lin in _ExecuteCommand("netsh", "http show urlacl"))
+            foreach (string line in _ExecuteCommand("netsh", "http show urlacl"))
             {
                 // Each urlacl line that contains /serviceName/ is parsed for its port: for a line
-                // ending in '+:8443/svc/' with serviceName svc, ix2 points one before the last ':'
-                // ahead of /svc/ (here the '+'), and the text between the two gives 8443.
-                int ix = lin.IndexOf("/" + serviceName + "/");
-                if (ix >= 0)
+                // ending in '+:8443/svc/' with serviceName svc, hostEndIndex points one before the
+                // last ':' ahead of /svc/ (here the '+'), and the text between the two gives 8443.
+                int serviceNameIndex = line.IndexOf("/" + serviceName + "/");
+                if (serviceNameIndex >= 0)
                 {
-                    int ix2 = lin.LastIndexOf(':', ix) - 1;
-                    int actPort = int.Parse(lin.Substring(ix2 + 2, ix - ix2 - 2));
-                    string url = lin.Substring(lin.IndexOf("http"));
+                    int hostEndIndex = line.LastIndexOf(':', serviceNameIndex) - 1;
+                    int httpsPort = int.Parse(line.Substring(hostEndIndex + 2, serviceNameIndex - hostEndIndex - 2));
+                    string url = line.Substring(line.IndexOf("http"));
                     bool isHttps = url.StartsWith("https");
                     // A reservation is kept only if it is HTTPS on the requested port; any other
                     // reservation for this service is deleted, together with the certificate
                     // binding on its port.
-                    if((portHttps == actPort) & isHttps)
+                    if((portHttps == httpsPort) && isHttps)
                     {
                         foundPort = true;
                     }
                     else
                     {
-                        AdminSrv.ExecuteCommand("netsh http delete sslcert ipport=0.0.0.0:" + actPort.ToString());
+                        AdminSrv.ExecuteCommand("netsh http delete sslcert ipport=0.0.0.0:" + httpsPort.ToString());
                         AdminSrv.ExecuteCommand("netsh http delete urlacl url=" + url);
                     }
                 }
@@ -131,7 +131,7 @@ namespace CDDataService.Host
 
             // The well-known SID is translated to the local account name, which becomes the user
             // granted the reservation.
-            string user = new SecurityIdentifier("S-1-1-0").Translate(typeof(NTAccount)).ToString();
+            string user = new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)).ToString();
 
             if (!foundPort && portHttps != 0)
             {
@@ -140,26 +140,26 @@ namespace CDDataService.Host
             }
 
             bool foundCert = false;
-            var enum1 = _ExecuteCommand("netsh", "http show sslcert ipport=0.0.0.0:" + portHttps.ToString()).GetEnumerator();
-            while (enum1.MoveNext())
+            var lines = _ExecuteCommand("netsh", "http show sslcert ipport=0.0.0.0:" + portHttps.ToString()).GetEnumerator();
+            while (lines.MoveNext())
             {
                 // The line after the one naming the ipport is taken as the hash line, and the text
                 // after its first colon is compared case-insensitively with the thumbprint.
-                if (enum1.Current.IndexOf("0.0.0.0:" + portHttps.ToString()) >= 0)
+                if (lines.Current.IndexOf("0.0.0.0:" + portHttps.ToString()) >= 0)
                 {
-                    if (!enum1.MoveNext())
+                    if (!lines.MoveNext())
                     {
                         break;
                     }
-                    string lin2 = enum1.Current;
-                    int ix = lin2.IndexOf(':');
-                    if (ix <= 0)
+                    string foundCertThumbprint = lines.Current;
+                    int colon = foundCertThumbprint.IndexOf(':');
+                    if (colon <= 0)
                     {
                         break;
                     }
-                    lin2 = lin2.Substring(ix + 1);
-                    lin2 = lin2.Trim();
-                    if (string.Compare(lin2, thumbPrint, true) == 0)
+                    foundCertThumbprint = foundCertThumbprint.Substring(colon + 1);
+                    foundCertThumbprint = foundCertThumbprint.Trim();
+                    if (string.Compare(foundCertThumbprint, thumbPrint, true) == 0)
                     {
                         foundCert = true;
                         break;
