@@ -129,20 +129,21 @@ namespace CDDataService.Crypto
                 // Sized for the worst case of a four-byte header on each INTEGER and on the
                 // SEQUENCE, plus one sign byte on each INTEGER; a 256-byte modulus with a 3-byte
                 // exponent gives 273 bytes, and the unused front is dropped at the end.
-                byte[] tabBuffer = new byte[8 +
+                byte[] binaryKey = new byte[8 +
                                             parameters.Modulus.Length + 1 +
                                             4 +
                                             parameters.Exponent.Length + 1];
-                // k moves from the end toward the front, so the exponent is written first and the
-                // SEQUENCE tag last.
-                int k = tabBuffer.Length;
-                _ASN1EncodeUnsigned(parameters.Exponent, tabBuffer, ref k);
-                _ASN1EncodeUnsigned(parameters.Modulus, tabBuffer, ref k);
-                // The SEQUENCE length covers everything already written after position k.
-                _ASN1EncodeLength(tabBuffer.Length - k, tabBuffer, ref k);
-                tabBuffer[--k] = 0x30;
-                // Only the bytes from k to the end are encoded, skipping the unused leading space.
-                return Convert.ToBase64String(tabBuffer, k, tabBuffer.Length - k);
+                // idx moves from the end toward the front, so the exponent is written first and
+                // the SEQUENCE tag last.
+                int idx = binaryKey.Length;
+                _ASN1EncodeUnsigned(parameters.Exponent, binaryKey, ref idx);
+                _ASN1EncodeUnsigned(parameters.Modulus, binaryKey, ref idx);
+                // The SEQUENCE length covers everything already written after position idx.
+                _ASN1EncodeLength(binaryKey.Length - idx, binaryKey, ref idx);
+                binaryKey[--idx] = 0x30;
+                // Only the bytes from idx to the end are encoded, skipping the unused leading
+                // space.
+                return Convert.ToBase64String(binaryKey, idx, binaryKey.Length - idx);
             }
             set
             {
@@ -150,49 +151,49 @@ namespace CDDataService.Crypto
                 // decode.
                 parameters = new RSAParameters();
 
-                byte[] tabBuffer = Convert.FromBase64String(value);
+                byte[] binaryKey = Convert.FromBase64String(value);
 
                 // Decode DER into parameters
-                int j = 0;
-                if (tabBuffer[j++] != 0x30)
+                int index = 0;
+                if (binaryKey[index++] != 0x30)
                 {
                     throw new Exception("Invalid public key data.");
                 }
                 // The outer length must match the rest of the buffer exactly, so trailing or
                 // missing bytes are rejected.
-                if (_ASN1DecodeLength(tabBuffer, ref j) != tabBuffer.Length - j)
+                if (_ASN1DecodeLength(binaryKey, ref index) != binaryKey.Length - index)
                 {
                     throw new Exception("Invalid public key data");
                 }
-                if (tabBuffer[j++] != 0x02)
+                if (binaryKey[index++] != 0x02)
                 {
                     throw new Exception("Invalid public key data");
                 }
-                int k = _ASN1DecodeLength(tabBuffer, ref j);
-                if (k <= 0)
+                int modulusLength = _ASN1DecodeLength(binaryKey, ref index);
+                if (modulusLength <= 0)
                 {
                     throw new Exception("Invalid public key data");
                 }
                 // The leading zero byte that DER adds to keep the modulus positive is not copied.
-                if (tabBuffer[j] == 0x00)
+                if (binaryKey[index] == 0x00)
                 {
-                    j++;
-                    k--;
+                    index++;
+                    modulusLength--;
                 }
-                parameters.Modulus = new byte[k];
-                System.Buffer.BlockCopy(tabBuffer, j, parameters.Modulus, 0, k);
-                j = j + k;
-                if (tabBuffer[j++] != 0x02)
-                {
-                    throw new Exception("Invalid public key data");
-                }
-                int m = _ASN1DecodeLength(tabBuffer, ref j);
-                if (m <= 0)
+                parameters.Modulus = new byte[modulusLength];
+                Buffer.BlockCopy(binaryKey, index, parameters.Modulus, 0, modulusLength);
+                index = index + modulusLength;
+                if (binaryKey[index++] != 0x02)
                 {
                     throw new Exception("Invalid public key data");
                 }
-                parameters.Exponent = new byte[m];
-                System.Buffer.BlockCopy(tabBuffer, j, parameters.Exponent, 0, m);
+                int exponentLength = _ASN1DecodeLength(binaryKey, ref index);
+                if (exponentLength <= 0)
+                {
+                    throw new Exception("Invalid public key data");
+                }
+                parameters.Exponent = new byte[exponentLength];
+                Buffer.BlockCopy(binaryKey, index, parameters.Exponent, 0, exponentLength);
             }
         }
     }
