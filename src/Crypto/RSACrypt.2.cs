@@ -76,10 +76,10 @@ namespace CDDataService.Crypto
 			// exact multiple of maxLength, the last chunk is empty and still yields one block.
 			for ( int i = 0; i <= groupCount; i++ )
 			{
-				int lastIndex = maxLength * i;
-				int length = bytes.Length - lastIndex > maxLength ? maxLength : bytes.Length - lastIndex;
+				int offset = maxLength * i;
+				int length = bytes.Length - offset > maxLength ? maxLength : bytes.Length - offset;
 				byte[] groupByte = new byte[length];
-				Buffer.BlockCopy( bytes, lastIndex, groupByte, 0, groupByte.Length );
+				Buffer.BlockCopy( bytes, offset, groupByte, 0, groupByte.Length );
 				// Encrypt string
 				byte[] resultArray = provider.Encrypt( groupByte, true );
 				// Each chunk's base64 text is the same length, so Decrypt can split the joined

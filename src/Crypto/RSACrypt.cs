@@ -28,38 +28,37 @@ namespace CDDataService.Crypto
 
         public string Decrypt(string inputString)
         {
-            byte[] b;
+            byte[] resultArray;
             int keySize = provider.KeySize;
             //小数点补齐，向上取整
-            int eachSize = keySize / 8 % 3 != 0 ? keySize / 8 / 3 * 4 + 4 : keySize / 8 / 3 * 4;
-            if (inputString.Length <= eachSize)
+            int blockLength = keySize / 8 % 3 != 0 ? keySize / 8 / 3 * 4 + 4 : keySize / 8 / 3 * 4;
+            if (inputString.Length <= blockLength)
             {
-                byte[] c = Convert.FromBase64String(inputString);
-                b = provider.Decrypt(c, true);
+                byte[] result = Convert.FromBase64String(inputString);
+                resultArray = provider.Decrypt(result, true);
             }
             else
             {
-                int count = inputString.Length / eachSize; ArrayList al = new ArrayList();
-                for (int i = 0; i < count; i++)
+                int groupCount = inputString.Length / blockLength; ArrayList byteArrayList = new ArrayList();
+                for (int i = 0; i < groupCount; i++)
                 {
-                    byte[] c = Convert.FromBase64String(inputString.Substring(eachSize * i, eachSize));
-                    al.AddRange(provider.Decrypt(c, true));
+                    byte[] result = Convert.FromBase64String(inputString.Substring(blockLength * i, blockLength));
+                    byteArrayList.AddRange(provider.Decrypt(result, true));
                 }
-                b = (byte[])al.ToArray(typeof(byte));
+                resultArray = (byte[])byteArrayList.ToArray(typeof(byte));
             }
-            string decryptString = Encoding.UTF8.GetString(b);
-            return decryptString;
+            return Encoding.UTF8.GetString(resultArray);
         }
         public string Encrypt(string inputString)
         {
-            byte[] b = Encoding.UTF8.GetBytes(inputString);
+            byte[] bytes = Encoding.UTF8.GetBytes(inputString);
             // KeySize/8 - 42 is the largest OAEP (SHA-1) plaintext, 86 bytes for a 1024-bit key.
-            int keySize = provider.KeySize / 8 - 11 - 31;
+            int maxLength = provider.KeySize / 8 - 11 - 31;
             //含有汉字时，此处要设置小些
-            int eachSize = b.Length / keySize;
-            if (eachSize == 0)
+            int groupCount = bytes.Length / maxLength;
+            if (groupCount == 0)
             {
-                return Convert.ToBase64String(provider.Encrypt(b, true));
+                return Convert.ToBase64String(provider.Encrypt(bytes, true));
             }
             else
             {
@@ -67,11 +66,11 @@ namespace CDDataService.Crypto
                 // Runs quotient+1 times so the remainder is covered: 200 bytes give blocks of 86,
                 // 86 and 28. Cutting on bytes may split a UTF-8 character, which Decrypt handles
                 // because it decodes only after joining.
-                for (int i = 0; i <= eachSize; i++)
+                for (int i = 0; i <= groupCount; i++)
                 {
-                    int offSet = keySize * i;
-                    byte[] inByteArr = new byte[b.Length - offSet > keySize ? keySize : b.Length - offSet];
-                    Buffer.BlockCopy(b, offSet, inByteArr, 0, inByteArr.Length);
+                    int offset = maxLength * i;
+                    byte[] inByteArr = new byte[bytes.Length - offset > maxLength ? maxLength : bytes.Length - offset];
+                    Buffer.BlockCopy(bytes, offset, inByteArr, 0, inByteArr.Length);
                     byte[] outByteArr = provider.Encrypt(inByteArr, true);
                     sb.Append(Convert.ToBase64String(outByteArr));
                 }
