@@ -66,11 +66,11 @@ namespace CDDataService.Data
         {
             // The value is cast to T without a type check, so a constant of another type throws
             // InvalidCastException.
-            object o2 = GetValueFromBinaryExpression(be, declaringType, memberName);
-            if (o2 != null)
+            object val = GetValueFromBinaryExpression(be, declaringType, memberName);
+            if (val != null)
             {
                 // value is assigned only on a match; otherwise the caller's value stays as it was.
-                value = (T)o2;
+                value = (T)val;
                 return true;
             }
 
@@ -95,11 +95,11 @@ namespace CDDataService.Data
             Type declaringType, string memberName, ref T value)
         {
             // Only the member-on-left, constant-on-right order is matched here.
-            object o2 = GetValueFromBinaryExpression(be.Left, be.Right, declaringType, memberName);
-            if (o2 != null)
+            object val = GetValueFromBinaryExpression(be.Left, be.Right, declaringType, memberName);
+            if (val != null)
             {
                 // The constant is cast straight to T, and an incompatible constant throws.
-                value = (T)o2;
+                value = (T)val;
                 return true;
             }
 
@@ -124,11 +124,11 @@ namespace CDDataService.Data
             Type declaringType, string memberName, ref T value)
         {
             // Only the constant-on-left, member-on-right order is matched here.
-            object o2 = GetValueFromBinaryExpression(be.Right, be.Left, declaringType, memberName);
-            if (o2 != null)
+            object val = GetValueFromBinaryExpression(be.Right, be.Left, declaringType, memberName);
+            if (val != null)
             {
                 // value changes only on a match; a null constant counts as no match.
-                value = (T)o2;
+                value = (T)val;
                 return true;
             }
 

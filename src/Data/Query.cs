@@ -115,10 +115,10 @@ namespace CDDataService.Data
         {
             // Decided by the type's name, so only IEnumerable<T> or the non-generic IEnumerable
             // set the flag; a TResult of List<T> or IQueryable<T> gives false.
-            bool IsEnumerable = (typeof(TResult).Name == "IEnumerable`1" ||
+            bool isEnumerable = (typeof(TResult).Name == "IEnumerable`1" ||
                            typeof(TResult).Name == "IEnumerable");
 
-            return (TResult)this.Execute(expression, IsEnumerable);
+            return (TResult)this.Execute(expression, isEnumerable);
         }
         #endregion
     }

@@ -55,10 +55,10 @@ namespace CDDataService.Data
 
         public override object Execute(Expression expression, bool isEnumerable)
         {
-            BinaryExpressionFinder bef = new BinaryExpressionFinder();
-            List<BinaryExpression> eqs = bef.GetEquals(expression);
+            BinaryExpressionFinder finder = new BinaryExpressionFinder();
+            List<BinaryExpression> expressions = finder.GetEquals(expression);
 
-            IQueryable data = this.GetData(eqs);
+            IQueryable data = this.GetData(expressions);
             ExpressionTreeModifier treeCopier =
               new ExpressionTreeModifier(data, typeof(ObjType));
             Expression newExpressionTree = treeCopier.CopyAndModify(expression);

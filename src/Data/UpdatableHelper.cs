@@ -75,30 +75,30 @@ namespace CDDataService.Data
 
         object IUpdatable.GetResource(IQueryable query, string fullTypeName)
         {
-            object res = null;
+            object result = null;
             // Takes the first non-null element of the query and reads no further elements.
-            System.Collections.IEnumerator efr = query.GetEnumerator();
-            while (efr.MoveNext())
+            System.Collections.IEnumerator ienList = query.GetEnumerator();
+            while (ienList.MoveNext())
             {
-                if (efr.Current != null)
+                if (ienList.Current != null)
                 {
-                    res = efr.Current;
+                    result = ienList.Current;
                     break;
                 }
             }
 
-            if (res == null)
+            if (result == null)
             {
                 throw (new DataServiceException(404, "Resource not found"));
             }
 
             // A null fullTypeName skips the check; otherwise the exact runtime type name must
             // match, so an object of a derived type is also rejected.
-            if ((fullTypeName != null) && (!fullTypeName.Equals(res.GetType().FullName)))
+            if ((fullTypeName != null) && (!fullTypeName.Equals(result.GetType().FullName)))
             {
                 throw (new DataServiceException());
             }
-            return res;
+            return result;
         }
 
         object IUpdatable.GetValue(object targetResource, string propertyName)
@@ -149,11 +149,11 @@ namespace CDDataService.Data
                 }
                 if (pendingSetOperations != null)
                 {
-                    foreach (var pPendingOp in pendingSetOperations)
+                    foreach (var operation in pendingSetOperations)
                     {
                         // The subclass receives every changed property of one object in a single
                         // call, keyed by property name.
-                        this.SetValue(pPendingOp.Key.GetType(), pPendingOp.Key, pPendingOp.Value);
+                        this.SetValue(operation.Key.GetType(), operation.Key, operation.Value);
                     }
                 }
             }
