@@ -136,8 +136,8 @@ namespace CDDataService.Host
                         // Grab the reserved port value form the output
                         // The port is the text between the host's ":" ("+:", "*:" or a name) and
                         // "/serviceName/".
-                        int hostEndIndex = line.LastIndexOf(':', serviceNameIndex) - 1;
-                        int httpsPort = int.Parse(line.Substring(hostEndIndex + 2, serviceNameIndex - hostEndIndex - 2));
+                        int portColonIndex = line.LastIndexOf(':', serviceNameIndex);
+                        int httpsPort = int.Parse(line.Substring(portColonIndex + 1, serviceNameIndex - portColonIndex - 1));
                         string url = line.Substring(line.IndexOf("http"));
                         bool bIsHttps = url.StartsWith("https");
                         // A reservation is kept only when it is https on the requested port; any

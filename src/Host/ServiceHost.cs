@@ -105,13 +105,13 @@ namespace CDDataService.Host
             foreach (string line in _ExecuteCommand("netsh", "http show urlacl"))
             {
                 // Each urlacl line that contains /serviceName/ is parsed for its port: for a line
-                // ending in '+:8443/svc/' with serviceName svc, hostEndIndex points one before the
-                // last ':' ahead of /svc/ (here the '+'), and the text between the two gives 8443.
+                // ending in '+:8443/svc/' with serviceName svc, portColonIndex is the last ':'
+                // ahead of /svc/, and the text between the two gives 8443.
                 int serviceNameIndex = line.IndexOf("/" + serviceName + "/");
                 if (serviceNameIndex >= 0)
                 {
-                    int hostEndIndex = line.LastIndexOf(':', serviceNameIndex) - 1;
-                    int httpsPort = int.Parse(line.Substring(hostEndIndex + 2, serviceNameIndex - hostEndIndex - 2));
+                    int portColonIndex = line.LastIndexOf(':', serviceNameIndex);
+                    int httpsPort = int.Parse(line.Substring(portColonIndex + 1, serviceNameIndex - portColonIndex - 1));
                     string url = line.Substring(line.IndexOf("http"));
                     bool isHttps = url.StartsWith("https");
                     // A reservation is kept only if it is HTTPS on the requested port; any other
